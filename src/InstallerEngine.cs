@@ -35,6 +35,10 @@ namespace ZeroTickSetup
         private const string UninstallKeyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + AppName;
         private const int MoveFileDelayUntilReboot = 4;
 
+        /// <summary>
+        /// Windows only; with a null new name and MoveFileDelayUntilReboot it marks a file or an
+        /// empty folder for deletion at the next restart.
+        /// </summary>
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool MoveFileEx(string existingFileName, string newFileName, int flags);
 
@@ -212,6 +216,9 @@ namespace ZeroTickSetup
                 File.Copy(source, target, true);
         }
 
+        /// <summary>
+        /// Makes one shortcut through the shell object and saves it at path.
+        /// </summary>
         private static void SaveShortcut(dynamic shell, string path, string target, string arguments, string workingDir)
         {
             dynamic link = shell.CreateShortcut(path);
