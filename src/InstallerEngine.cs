@@ -119,7 +119,7 @@ namespace ZeroTickSetup
                 string profile = SystemDir(Environment.SpecialFolder.UserProfile);
                 string profiles = profile.Length > 0 ? NormalizeDir(Path.GetDirectoryName(profile)) : "";
                 if (full.Length == 0 || SameDir(full, NormalizeDir(Path.GetPathRoot(full)))) return false;
-                if (SameDir(full, windows) || (windows.Length > 0 && full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) return false;
+                if (windows.Length > 0 && (full + Path.DirectorySeparatorChar).StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
                 if (SameDir(full, SystemDir(Environment.SpecialFolder.ProgramFiles)) || SameDir(full, SystemDir(Environment.SpecialFolder.ProgramFilesX86))) return false;
                 if (SameDir(full, SystemDir(Environment.SpecialFolder.CommonApplicationData))) return false;
                 return !SameDir(full, profile) && !SameDir(full, profiles) && !SameDir(Path.GetDirectoryName(full), profiles);
