@@ -274,7 +274,7 @@ namespace ZeroTickSetup
         /// result false. When cancelLabel is null or empty no cancel button is created, which the
         /// error dialog relies on. The confirm button always sits rightmost.
         /// </summary>
-        private bool ShowDarkModalDialog(string title, string message, string confirmLabel, string cancelLabel, string borderHex, string titleHex, string btnBgHex, string btnHoverHex)
+        private bool ShowDarkModalDialog(string title, string message, string confirmLabel, string cancelLabel, string borderHex, string titleHex, string btnBgHex, string btnBorderHex)
         {
             // Captured by both click handlers; it starts false so that any way of dismissing
             // without the confirm button counts as a refusal.
@@ -345,9 +345,9 @@ namespace ZeroTickSetup
                 btnRow.Children.Add(btnNo);
             }
 
-            // The value named btnHoverHex is passed as the border colour here; hovering itself
+            // The confirm button takes btnBorderHex as its border colour; hovering itself
             // only changes opacity through the template trigger.
-            var btnYes = MakeStyledButton(confirmLabel, btnBgHex, "#FFFFFF", btnHoverHex, new Thickness(16, 7, 16, 7));
+            var btnYes = MakeStyledButton(confirmLabel, btnBgHex, "#FFFFFF", btnBorderHex, new Thickness(16, 7, 16, 7));
             btnYes.Click += (s, e) => { accepted = true; dlg.Close(); };
             btnRow.Children.Add(btnYes);
 
