@@ -591,11 +591,11 @@ namespace ZeroTickSetup
 
             // The shared data folder under CommonApplicationData. OnPrimaryClick builds the same
             // path again for its confirmation check, so the two must stay in step.
-            string licRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZeroTick PRO");
+            string dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZeroTick PRO");
             _pnlUninstallOpts = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
             // Data removal starts unchecked, so a default uninstall leaves settings, licence and
             // backups in place.
-            _chkRemoveData = MakeDarkCheckBox(T("Ayar, lisans ve sistem yedeklerini (" + licRoot + ") de sil", "Also delete settings, license & system backups (" + licRoot + ")", "Также удалить настройки, лицензию и резервные копии (" + licRoot + ")", "同时删除设置、许可证和系统备份 (" + licRoot + ")"), false, "#EF4444");
+            _chkRemoveData = MakeDarkCheckBox(T("Ayar, lisans ve sistem yedeklerini (" + dataRoot + ") de sil", "Also delete settings, license & system backups (" + dataRoot + ")", "Также удалить настройки, лицензию и резервные копии (" + dataRoot + ")", "同时删除设置、许可证和系统备份 (" + dataRoot + ")"), false, "#EF4444");
             _pnlUninstallOpts.Children.Add(_chkRemoveData);
             // The 28-pixel left margin lines the note up with the checkbox label text (18 box + 10
             // label margin).
