@@ -105,8 +105,8 @@ namespace ZeroTickSetup
 
         /// <summary>
         /// False for a blank, relative or invalid path, a root, the Windows folder or anything under
-        /// it, Program Files, ProgramData and a user profile's root, since Uninstall deletes the
-        /// install folder whole.
+        /// it, Program Files, ProgramData, the folder of all user profiles and each profile's root,
+        /// since Uninstall deletes the install folder whole.
         /// </summary>
         public static bool IsSafeInstallDir(string dir)
         {
